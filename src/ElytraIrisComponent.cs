@@ -5,7 +5,6 @@ using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Geometry;
 using Elytra.Properties;

@@ -1,9 +1,7 @@
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
-using Rhino.Display;
 using System;
 using System.Collections.Generic;
 using System.Linq;
