@@ -185,7 +185,7 @@ namespace Grasshopper.Kernel
             {
                 int before = list.Count;
                 foreach (var item in owner.Params.Input[index].AllData())
-                    if (TryCast(item, out T value)) list.Add(value);
+                    if (TryCast(item, out T value) || (item == null && !typeof(T).IsValueType)) list.Add(value);
                 return list.Count > before;
             }
 
