@@ -50,9 +50,11 @@ namespace ElytraHost
             {
                 int eq = arg.IndexOf('=');
                 string key = eq < 0 ? arg : arg.Substring(0, eq);
-                var param = component.Params.Input.FirstOrDefault(p =>
-                    string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(p.NickName, key, StringComparison.OrdinalIgnoreCase));
+                // Exact names first: Calyx has both "Sp" (Spacing) and "SP" (StartPoint).
+                var param = component.Params.Input.FirstOrDefault(p => p.Name == key || p.NickName == key)
+                    ?? component.Params.Input.FirstOrDefault(p =>
+                        string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(p.NickName, key, StringComparison.OrdinalIgnoreCase));
                 if (eq < 0 || param == null) return Fail("unknown input: " + key);
                 List<object> values;
                 try { values = ParseValues(param.TypeName, arg.Substring(eq + 1)); }
