@@ -89,7 +89,7 @@ namespace ElytraHost
             foreach (var c in components)
             {
                 Console.WriteLine();
-                Console.WriteLine($"{c.Name} ({c.NickName}) - {c.Category} > {c.SubCategory}, {c.Exposure}");
+                Console.WriteLine($"{c.Name} ({c.NickName}) - {c.Category} > {c.SubCategory}, {c.Exposure}, icon {c.Icon_24x24.Width}x{c.Icon_24x24.Height}");
                 Console.WriteLine("  " + c.Description);
                 foreach (var p in c.Params.Input)
                 {

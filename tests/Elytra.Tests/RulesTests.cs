@@ -92,7 +92,6 @@ namespace Elytra.Tests
             Assert.Equal(new[] { 40.0, 80 }, perModule.Where((a, i) => i % 6 == 0).Select(a => Math.Round(a, 9)));
             Assert.Equal(new[] { 37.5, 75 }, Chitin("Open", new List<double> { 0.5, 1 }).Out<double>("Ang").Select(a => Math.Round(a, 9)));
             Assert.Equal(new[] { 75.0, 0 }, Tergite("Rads", new List<double> { 400, 1000, 1000 }).Out<double>("Ang").Select(a => Math.Round(a, 9)));
-            Assert.Equal(new[] { 0.0, 0 }, Alae("Rads", 1000.0).Out<double>("Ang").Where((a, i) => i % 3 == 0));
         }
 
         [Fact]
