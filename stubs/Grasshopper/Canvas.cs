@@ -26,9 +26,7 @@ namespace Grasshopper.Kernel.Attributes
     /// <summary>How a component answers the canvas.</summary>
     public class GH_ComponentAttributes
     {
-        public GH_ComponentAttributes(GH_Component owner) { Owner = owner; }
-
-        public GH_Component Owner { get; }
+        public GH_ComponentAttributes(GH_Component owner) { }
 
         /// <summary>A component without its own double-click action leaves it to the canvas.</summary>
         public virtual GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e) =>

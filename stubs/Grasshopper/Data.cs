@@ -9,15 +9,15 @@ namespace Grasshopper.Kernel.Data
     /// <summary>The address of one branch in a data tree, printed as {0;1}.</summary>
     public class GH_Path
     {
-        public int[] Indices { get; }
+        private readonly int[] indices;
 
-        public GH_Path(params int[] indices) { Indices = indices; }
+        public GH_Path(params int[] indices) { this.indices = indices; }
 
-        public override bool Equals(object obj) => obj is GH_Path p && p.Indices.SequenceEqual(Indices);
+        public override bool Equals(object obj) => obj is GH_Path p && p.indices.SequenceEqual(indices);
 
-        public override int GetHashCode() => Indices.Aggregate(17, (h, i) => h * 31 + i);
+        public override int GetHashCode() => indices.Aggregate(17, (h, i) => h * 31 + i);
 
-        public override string ToString() => "{" + string.Join(";", Indices) + "}";
+        public override string ToString() => "{" + string.Join(";", indices) + "}";
     }
 
     /// <summary>A tree read without knowing its item type.</summary>

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 
@@ -17,20 +16,18 @@ namespace Grasshopper.Kernel
 
     public enum GH_Exposure { primary, secondary }
 
-    public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
+    public enum GH_RuntimeMessageLevel { Remark, Warning, Error }
 
-    /// <summary>The plug-in's description; by default read from the plug-in assembly.</summary>
+    /// <summary>The plug-in's description, given by the plug-in.</summary>
     public abstract class GH_AssemblyInfo
     {
-        private Assembly Plugin => GetType().Assembly;
-
-        public virtual string Name => Plugin.GetName().Name;
-        public virtual Bitmap Icon => new Bitmap(24, 24);
-        public virtual string Description => Plugin.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
-        public virtual Guid Id => new Guid(Plugin.GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>()?.Value ?? Guid.Empty.ToString());
-        public virtual string AuthorName => Plugin.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
-        public virtual string AuthorContact => Plugin.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
-        public virtual string AssemblyVersion => Plugin.GetName().Version.ToString();
+        public abstract string Name { get; }
+        public abstract Bitmap Icon { get; }
+        public abstract string Description { get; }
+        public abstract Guid Id { get; }
+        public abstract string AuthorName { get; }
+        public abstract string AuthorContact { get; }
+        public abstract string AssemblyVersion { get; }
     }
 
     /// <summary>One input or output of a component, with the data it holds.</summary>
@@ -39,7 +36,6 @@ namespace Grasshopper.Kernel
         public string TypeName { get; internal set; }
         public string Name { get; internal set; }
         public string NickName { get; internal set; }
-        public string Description { get; internal set; }
         public GH_ParamAccess Access { get; internal set; }
         public bool Optional { get; set; }
         /// <summary>An input's registered default until the host sets other data; an output's last result.</summary>
@@ -83,7 +79,7 @@ namespace Grasshopper.Kernel
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
-        protected virtual Bitmap Icon => new Bitmap(24, 24);
+        protected abstract Bitmap Icon { get; }
         public Bitmap Icon_24x24 => Icon;
         public GH_ComponentAttributes Attributes => m_attributes;
 
@@ -119,42 +115,42 @@ namespace Grasshopper.Kernel
 
             public GH_Param this[int index] => list[index];
 
-            protected int Add(string type, string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null)
+            protected int Add(string type, string name, string nickname, GH_ParamAccess access, object defaultValue = null)
             {
-                var param = new GH_Param { TypeName = type, Name = name, NickName = nickname, Description = description, Access = access };
+                var param = new GH_Param { TypeName = type, Name = name, NickName = nickname, Access = access };
                 if (defaultValue != null) param.VolatileData.Add(defaultValue, new GH_Path(0));
                 list.Add(param);
                 return list.Count - 1;
             }
 
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Number", name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname, description, access);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Number", name, nickname, access);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname, access);
         }
 
         public class GH_InputParamManager : GH_ParamManager
         {
             internal GH_InputParamManager(GH_Component owner) : base(owner.Params.Input) { }
 
-            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Surface", name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", name, nickname, description, access, defaultValue);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", name, nickname, description, access, defaultValue);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", name, nickname, description, access, defaultValue);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Vector3d defaultValue) => Add("Vector", name, nickname, description, access, defaultValue);
+            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Surface", name, nickname, access);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", name, nickname, access, defaultValue);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", name, nickname, access, defaultValue);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", name, nickname, access, defaultValue);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Vector3d defaultValue) => Add("Vector", name, nickname, access, defaultValue);
         }
 
         public class GH_OutputParamManager : GH_ParamManager
         {
             internal GH_OutputParamManager(GH_Component owner) : base(owner.Params.Output) { }
 
-            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Brep", name, nickname, description, access);
-            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Curve", name, nickname, description, access);
-            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Geometry", name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Integer", name, nickname, description, access);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Line", name, nickname, description, access);
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname, description, access);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Plane", name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Text", name, nickname, description, access);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Vector", name, nickname, description, access);
+            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Brep", name, nickname, access);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Curve", name, nickname, access);
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Geometry", name, nickname, access);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Integer", name, nickname, access);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Line", name, nickname, access);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname, access);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Plane", name, nickname, access);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Text", name, nickname, access);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Vector", name, nickname, access);
         }
 
         /// <summary>Reads the inputs and writes the outputs of one solve.</summary>
@@ -176,7 +172,7 @@ namespace Grasshopper.Kernel
             public bool GetData<T>(int index, ref T destination)
             {
                 object first = owner.Params.Input[index].AllData().FirstOrDefault();
-                if (first == null || !TryCast(first, out T value)) return false;
+                if (!TryCast(first, out T value)) return false;
                 destination = value;
                 return true;
             }

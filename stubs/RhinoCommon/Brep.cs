@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public enum PointFaceRelation { Exterior, Interior, Boundary }
+    public enum PointFaceRelation { Exterior, Interior }
 
-    public enum PipeCapMode { None, Flat, Round }
+    public enum PipeCapMode { None, Flat }
 
     public class Brep : GeometryBase
     {
@@ -210,7 +210,7 @@ namespace Rhino.Geometry
 
     public class BrepVertex
     {
-        public Point3d Location { get; set; }
+        public Point3d Location { get; internal set; }
     }
 
     public class AreaMassProperties

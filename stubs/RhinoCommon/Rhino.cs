@@ -6,7 +6,7 @@ namespace Rhino
     public static class RhinoMath
     {
         public const double ZeroTolerance = 2.3283064365386963e-10;
-        public const double UnsetValue = -1.23432101234321e+308;
+        internal const double UnsetValue = -1.23432101234321e+308;
 
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
 
@@ -21,6 +21,6 @@ namespace Rhino
     {
         public static RhinoDoc ActiveDoc { get; private set; }
 
-        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAbsoluteTolerance { get; } = 0.001;
     }
 }

@@ -80,7 +80,7 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
 
-        public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
+        internal Interval(double t0, double t1) { T0 = t0; T1 = t1; }
 
         /// <summary>The parameter at a normalized position: 0 gives T0, 1 gives T1.</summary>
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
@@ -175,7 +175,7 @@ namespace Rhino.Geometry
 
     public struct BoundingBox
     {
-        public Point3d Min, Max;
+        private readonly Point3d Min, Max;
 
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
 
