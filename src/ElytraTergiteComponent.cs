@@ -309,6 +309,15 @@ namespace Elytra
                             // aligned.
                             if (panelBrep == null) { panelIndex++; continue; }
 
+                            if (panelThickness > 0.0)
+                            {
+                                // The flat plate is thickened along the surface normal before it
+                                // turns, so the slab stays rigid. The slab is centred on the plate,
+                                // and if extrusion fails, the flat plate is kept.
+                                var thick = ElytraUtils.ExtrudeBrepSymmetric(panelBrep, normal, panelThickness, tol);
+                                if (thick != null) panelBrep = thick;
+                            }
+
                             var axisDir = lineB - lineA;
                             if (axisDir.Length > 1e-10 && angle > 1e-10)
                             {
@@ -316,14 +325,6 @@ namespace Elytra
                                 // default opening direction, and InvertDirection flips it.
                                 var rotXform = Transform.Rotation((invertDirection ? 1.0 : -1.0) * angle, axisDir, lineA);
                                 panelBrep.Transform(rotXform);
-                            }
-
-                            if (panelThickness > 0.0)
-                            {
-                                // The slab is centred on the plate, and if extrusion fails, the
-                                // flat plate is kept.
-                                var thick = ElytraUtils.ExtrudeBrepSymmetric(panelBrep, normal, panelThickness, tol);
-                                if (thick != null) panelBrep = thick;
                             }
 
                             panels.Add(panelBrep);

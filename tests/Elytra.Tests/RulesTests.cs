@@ -149,6 +149,7 @@ namespace Elytra.Tests
             var plate = Tergite("PT", 0.1, "MA", 0.0).Out<Brep>("P")[0];
             Assert.Equal(3, plate.Faces.Count);
             Assert.Equal(2 + 4 * 0.1, Area(plate), 9);
+            Assert.Equal(2 + 4 * 0.1, Area(Tergite("PT", 0.1).Out<Brep>("P")[0]), 9);
             Assert.Equal(30, Calyx("PT", 0.05).Out<Brep>("P")[0].Faces.Count);
             Assert.Equal(18, Iris("T", 0.02).Out<Brep>("P")[0].Faces.Count);
             var symmetric = Chitin("T", 0.2, "MA", 0.0).Out<Brep>("P")[0];
