@@ -213,8 +213,10 @@ namespace Elytra
             };
 
             form.Controls.AddRange(new Control[] { title, subtitle, author, divider, components, dividerBottom, footer, linkButton, versionLabel });
-            // ShowDialog is modal, so the canvas stays blocked until the dialog is closed.
+            // ShowDialog is modal, so the canvas stays blocked until the dialog is closed. A closed
+            // modal form is not disposed on its own, so it is released here with its controls.
             form.ShowDialog();
+            form.Dispose();
         }
     }
 }

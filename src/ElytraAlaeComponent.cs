@@ -319,6 +319,10 @@ namespace Elytra
                                         baseSize * 3.0),
                                     radLow, radHigh, openLow, openHigh);
                             }
+                            // Inversion flips the radiation response alone, before the ceiling
+                            // caps it and before easing; the mast length and fold angle below
+                            // follow it.
+                            if (invertRad) effRad = 1.0 - effRad;
 
                             // Openness = optional ceiling (cap on how open the domain
                             // allows) × radiation response. When both are provided,
@@ -336,9 +340,6 @@ namespace Elytra
                                 rawOpen = ElytraUtils.Clamp01(effRad);
 
                             double openT = ElytraUtils.ApplyEasing(rawOpen, easeType);
-                            // Inversion is applied after easing, so it flips the eased value. The
-                            // mast length and fold angle below both follow the flipped value.
-                            if (invertRad) openT = 1.0 - openT;
                             // openT scales linearly into the fold angle: openT 0.5 with maxFold 75
                             // gives 37.5°, stored in radians.
                             double foldAngle = RhinoMath.ToRadians(openT * maxFold);
@@ -449,11 +450,11 @@ namespace Elytra
                                                 // Inward vs outward selector for module tilt.
                                                 Vector3d effOut = foldMode == 1 ? -outDir : outDir;
 
-                                                Vector3d hingeToTip = M0_start - hingeMid;
-                                                // The sign is chosen so the tip moves toward effOut:
-                                                // toward the hub in mode 1, away from it in mode 2.
+                                                // The sign is chosen so the panel's face turns toward
+                                                // effOut: toward the hub in mode 1 (the tip rises),
+                                                // away from it in mode 2 (the hub corner rises).
                                                 double modDir = (Vector3d.Multiply(
-                                                    Vector3d.CrossProduct(hingeAxis, hingeToTip),
+                                                    Vector3d.CrossProduct(hingeAxis, normal),
                                                     effOut) >= 0) ? 1.0 : -1.0;
                                                 tFold = Transform.Rotation(
                                                     modDir * foldAngle, hingeAxis, hingeMid);

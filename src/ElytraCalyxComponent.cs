@@ -371,23 +371,22 @@ namespace Elytra
                     // min floor from connected sensor, stronger signal always wins
                     bool hasOpenPin = openValues != null && openValues.Count > 0;
                     double finalOpen;
+                    // Inversion flips the solar openness alone, so the pin stays a floor.
+                    double solarOpen = invertRad ? 1.0 - openness : openness;
                     // The openness pin is a floor: the larger of solar and pinned openness wins,
                     // e.g. solar 0.3 and pin 0.6 give 0.6.
                     if (hasOpenPin && hasRad)
-                        finalOpen = Math.Max(Clamp01(openness), Clamp01(GetOpenness(gm, openValues)));
+                        finalOpen = Math.Max(Clamp01(solarOpen), Clamp01(GetOpenness(gm, openValues)));
                     else if (hasOpenPin)
                         finalOpen = Clamp01(GetOpenness(gm, openValues));
                     else
-                        finalOpen = Clamp01(openness);
+                        finalOpen = Clamp01(solarOpen);
 
                     // Ease curve
                     double easedFrac = (ease == 1)
                         ? finalOpen * finalOpen * (3.0 - 2.0 * finalOpen)
                         : finalOpen;
 
-                    // Inversion is applied after easing, so it mirrors the eased curve rather than
-                    // the raw ramp.
-                    if (invertRad) easedFrac = 1.0 - easedFrac;
                     double closedFrac = 1.0 - easedFrac;
 
                     // The SolarOpenness output records the raw radiation ramp value, before the

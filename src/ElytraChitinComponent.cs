@@ -381,7 +381,7 @@ namespace Elytra
                 // Running element index (skipped cells also advance it)
                 int validIdx = 0;
 
-                // Sum and count of per-louver closed fractions (1 − openness) feed the
+                // Sum and count of per-louver closed fractions (1 − eased openness) feed the
                 // CoverageRatio output.
                 double degenAreaSum = 0.0;
                 int degenAreaCount = 0;
@@ -452,8 +452,8 @@ namespace Elytra
                             double u = gridUMin + (col + 0.5) * baseU + vOffset;
                             double v = gridVMin + (row + 0.5) * baseV;
 
-                            // Wrap u if it exceeds gridUMax (for broken brick end columns)
-                            if (u > gridUMax) u -= gridURange;
+                            // Wrap u if it reaches gridUMax (for broken brick end columns)
+                            if (u > gridUMax - 1e-10) u -= gridURange;
 
                             // Evaluate surface frame at this UV position
                             Point3d pivotPt;
@@ -615,6 +615,9 @@ namespace Elytra
                                     radSpatial = ElytraUtils.GetRadSpatial(pivotPt, validIdx, radKWhm2, radPts, bcPtRad, ptRadTree, cw * 3.0);
                                     radSpatial = ElytraUtils.SolarRemap(radSpatial, radLow, radHigh, opennessAtRadLow, opennessAtRadHigh);
                                 }
+                                // Inversion flips the radiation response alone, before the ceiling
+                                // caps it and before easing.
+                                if (invertRadResponse) radSpatial = 1.0 - radSpatial;
 
                                 // Combine solar openness with openness ceiling
                                 bool hasCeilList = ngOpennessCeil.Count > 0;
@@ -635,12 +638,11 @@ namespace Elytra
                                     opennessBase = ElytraUtils.Clamp01(radSpatial);
                                 }
 
+                                opennessBase = ElytraUtils.ApplyEasing(opennessBase, easeMode);
+
                                 // Accumulate closed fraction for the coverage ratio
                                 degenAreaSum += 1.0 - opennessBase;
                                 degenAreaCount++;
-
-                                opennessBase = ElytraUtils.ApplyEasing(opennessBase, easeMode);
-                                if (invertRadResponse) opennessBase = 1.0 - opennessBase;
                                 // Openness is in 0–1 after clamping and easing, so the angle stays
                                 // between 0 and maxAngle.
                                 double ang = opennessBase * maxAngle;

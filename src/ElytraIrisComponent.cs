@@ -292,10 +292,10 @@ namespace Elytra
 
                             double v = usableMinV + (r + 0.5) * spacingV;
 
-                            // A shifted cell that falls past the usable U range wraps back by the
-                            // usable width. For example, with 10 columns and no offset, column 9
-                            // on an odd row lands at u = 1.0 and is wrapped to 0.0.
-                            if (u > usableMaxU)
+                            // A shifted cell that reaches the end of the usable U range wraps back
+                            // by the usable width. For example, with 10 columns and no offset,
+                            // column 9 on an odd row lands at u = 1.0 and is wrapped to 0.0.
+                            if (u > usableMaxU - 1e-10)
                             {
                                 u -= (usableMaxU - usableMinU);
                             }
@@ -482,6 +482,9 @@ namespace Elytra
                                         double raw = ElytraUtils.GetRadSpatial(center, globalModuleIndex, radValues, radPoints, canSpatialMatch, radTree, circumR * 6.0);
                                         radValue = ElytraUtils.SolarRemap(raw, radLow, radHigh, openAtLow, openAtHigh);
                                     }
+                                    // Inversion flips the radiation response alone, before the
+                                    // ceiling caps it and before easing.
+                                    if (inverseResponse) radValue = 1.0 - radValue;
 
                                     bool useCeiling = normalizedOpenness.Count > 0;
                                     double openness;
@@ -501,22 +504,18 @@ namespace Elytra
                                         openness = ElytraUtils.Clamp01(radValue);
                                     }
 
-                                    // Coverage is summed per petal, before easing and before
-                                    // inversion, as 1 − openness. A fully open petal adds 0 and a
-                                    // closed one adds 1, so the final ratio is the mean closedness
-                                    // over all built petals and ignores the Ease and Inv settings.
+                                    // Easing is applied after the ceiling, and it shapes the
+                                    // petal's actual state.
+                                    openness = ElytraUtils.ApplyEasing(openness, ease);
+
+                                    // Coverage is summed per petal, after easing, as 1 − openness.
+                                    // A fully open petal adds 0 and a closed one adds 1, so the
+                                    // final ratio is the mean closedness over all built petals.
                                     totalOpennessSum += (1.0 - openness);
                                     // This counts petals rather than modules, because it runs once
                                     // per built petal. The coverage ratio is therefore a per-petal
                                     // average.
                                     moduleCount++;
-
-                                    // Easing is applied after the ceiling and the coverage sum, so
-                                    // it shapes only the fold angle. Inversion comes last, so an
-                                    // inverted closed petal (openness 0) folds to the full
-                                    // MaxFoldAngle.
-                                    openness = ElytraUtils.ApplyEasing(openness, ease);
-                                    if (inverseResponse) openness = 1.0 - openness;
 
                                     double currentAngle = openness * maxFoldAngle;
                                     double currentAngleDeg = RhinoMath.ToDegrees(currentAngle);

@@ -65,7 +65,7 @@ namespace Elytra
             // Index 20 is InvertRadResponse. The flags at 21 and 22 cover AlignVector and
             // InvertDirection.
             pManager[20].Optional = true;
-            pManager.AddVectorParameter("AlignVector", "AV", "World-anchored direction for the panel's local frame. When set, rebuilds the tangent basis from this world direction, so HingeSide Left/Right/Top/Bottom map to the corresponding world edges regardless of surface UV orientation. Default world-X.", GH_ParamAccess.item, new Vector3d(1, 0, 0));
+            pManager.AddVectorParameter("AlignVector", "AV", "World-anchored direction for the panel's local frame. When set, rebuilds the tangent basis from this world direction, so HingeSide Left/Right/Top/Bottom map to the corresponding world edges regardless of surface UV orientation. Default zero: the surface UV frame.", GH_ParamAccess.item, Vector3d.Zero);
             pManager[21].Optional = true;
             pManager.AddBooleanParameter("InvertDirection", "InvD", "Flip rotation direction (panels open the other way)", GH_ParamAccess.item, false);
             pManager[22].Optional = true;
@@ -107,7 +107,7 @@ namespace Elytra
                 double openLow = 1.0, openHigh = 0.0;
                 bool groupByPanel = false;
                 bool invert = false;
-                Vector3d alignVec = new Vector3d(1, 0, 0);
+                Vector3d alignVec = Vector3d.Zero;
                 bool invertDirection = false;
 
                 DA.GetDataList(0, surfaces);
@@ -263,15 +263,16 @@ namespace Elytra
                             var p3 = center - tangentU * halfW + tangentV * halfH;
 
                             Point3d lineA, lineB;
-                            // Left is edge p0–p3, Right is p1–p2, Top is p3–p2, and Bottom is
-                            // p0–p1. HingeSide was clamped to 0–3, so the default case only ever
-                            // handles 3.
+                            // Left is edge p0–p3, Right is p2–p1, Top is p3–p2, and Bottom is
+                            // p1–p0: each hinge runs the same way round the plate, so every side
+                            // opens off the surface. HingeSide was clamped to 0–3, so the default
+                            // case only ever handles 3.
                             switch (hingeSide)
                             {
                                 case 0: lineA = p0; lineB = p3; break;
-                                case 1: lineA = p1; lineB = p2; break;
+                                case 1: lineA = p2; lineB = p1; break;
                                 case 2: lineA = p3; lineB = p2; break;
-                                default: lineA = p0; lineB = p1; break;
+                                default: lineA = p1; lineB = p0; break;
                             }
 
                             // With no radiation input, openness is 1, so panels open fully unless
@@ -284,6 +285,9 @@ namespace Elytra
                                 double rad = ElytraUtils.GetRadSpatial(center, panelIndex, radList, radPts, useSpatial, radTree, diag);
                                 remap = ElytraUtils.SolarRemap(rad, radLo, radHi, openLow, openHigh);
                             }
+                            // Inversion flips the radiation response alone, before the openness
+                            // list caps it and before easing.
+                            if (invert) remap = 1.0 - remap;
 
                             double effectiveOpen;
                             bool useNormOpen = normOpen.Count > 0;
@@ -297,9 +301,6 @@ namespace Elytra
                                 effectiveOpen = ElytraUtils.Clamp01(remap);
 
                             double targetOpen = ElytraUtils.ApplyEasing(effectiveOpen, easeMode);
-                            // Inversion is applied after easing, so it mirrors the eased curve
-                            // rather than the raw openness.
-                            if (invert) targetOpen = 1.0 - targetOpen;
 
                             // The angle runs from 0 to MaxAngle, which was clamped to 0–90°.
                             double angle = targetOpen * maxAngleRad;

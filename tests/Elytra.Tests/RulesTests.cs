@@ -51,6 +51,11 @@ namespace Elytra.Tests
             Assert.Equal(7.8, Ang(Tergite("Open", 20.0)), 9);
             Assert.Equal(7.8, Ang(Chitin("Open", 20.0)), 9);
             Assert.Equal(7.8, Ang(Alae("Open", 20.0)), 9);
+            // Inversion flips radiation alone: 1000 now opens fully, and the ceiling still caps it.
+            Assert.Equal(37.5, Ang(Tergite("Rads", 1000.0, "Open", 0.5, "Inv", true)), 9);
+            Assert.Equal(37.5, Ang(Alae("Rads", 1000.0, "Open", 0.5, "Inv", true)), 9);
+            Assert.Equal(40, Ang(Iris("Rads", 1000.0, "Open", 0.5, "Inv", true)), 9);
+            Assert.Equal(37.5, Ang(Chitin("Rads", 1000.0, "Open", 0.5, "Inv", true)), 9);
         }
 
         [Fact]
@@ -60,6 +65,9 @@ namespace Elytra.Tests
             Assert.Equal(Lift(1 - Smooth(0.6)), Calyx("Rads", 500.0, "Open", 0.6).Out<double>("Ht")[0], 9);
             Assert.Equal(Lift(0), Calyx("Rads", 1000.0, "Open", 0.6).Out<double>("Ht")[0], 9);
             Assert.Equal(Lift(1 - Smooth(0.6)), Calyx("Open", 60.0).Out<double>("Ht")[0], 9);
+            // Inversion flips the solar openness alone, so the floor still holds.
+            Assert.Equal(Lift(1 - Smooth(0.6)), Calyx("Rads", 1000.0, "Open", 0.6, "Inv", true).Out<double>("Ht")[0], 9);
+            Assert.Equal(Lift(1 - Smooth(0.6)), Calyx("Open", 60.0, "Inv", true).Out<double>("Ht")[0], 9);
             Assert.Equal(Lift(0.75), Calyx("Rads", 625.0, "E", 0).Out<double>("Ht")[0], 9);
             Assert.Equal(Lift(0.75), Calyx("Rads", 625.0, "E", 3).Out<double>("Ht")[0], 9);
             Assert.Equal(Lift(1 - Smooth(0.25)), Calyx("Rads", 625.0).Out<double>("Ht")[0], 9);
@@ -69,9 +77,9 @@ namespace Elytra.Tests
         }
 
         [Fact]
-        public void InvertRadResponse_mirrors_the_eased_openness()
+        public void InvertRadResponse_flips_radiation_before_easing()
         {
-            // Radiation 600 opens 0.8 (Calyx: 0.2), eased to 0.896 (0.104), inverted to 0.104 (0.896).
+            // Radiation 600 opens 0.8 (Calyx: 0.2), inverted to 0.2 (0.8), eased to 0.104 (0.896).
             Assert.Equal(7.8, Ang(Tergite("Rads", 600.0, "Inv", true)), 9);
             Assert.Equal(7.8, Ang(Chitin("Rads", 600.0, "Inv", true)), 9);
             Assert.Equal(8.32, Ang(Iris("Rads", 600.0, "Inv", true)), 9);
@@ -79,8 +87,9 @@ namespace Elytra.Tests
             Assert.Equal(7.8, Ang(alae), 9);
             Assert.Equal(0.75 * 0.104, alae.Out<Line>("Rd")[0].Length, 9);
             Assert.Equal(Lift(0.104), Calyx("Rads", 600.0, "Inv", true).Out<double>("Ht")[0], 9);
-            // Coverage is taken before easing and inversion.
-            Assert.Equal(0.2, Iris("Rads", 600.0, "Inv", true).One<double>("Cov"), 9);
+            // Coverage follows the eased, inverted openness.
+            Assert.Equal(0.896, Iris("Rads", 600.0, "Inv", true).One<double>("Cov"), 9);
+            Assert.Equal(0.896, Chitin("Rads", 600.0, "Inv", true).One<double>("Cov"), 9);
         }
 
         [Fact]
@@ -210,9 +219,17 @@ namespace Elytra.Tests
         public void Hinges_axes_and_growth_follow_their_settings()
         {
             Assert.Equal(new Line(new Point3d(0, 1, 0), new Point3d(1, 1, 0)), Tergite("HSd", 2).Out<Line>("HL")[0]);
-            Assert.Equal(new Line(new Point3d(1, 0, 0), new Point3d(1, 1, 0)), Tergite("HSd", 1).Out<Line>("HL")[0]);
+            Assert.Equal(new Line(new Point3d(1, 1, 0), new Point3d(1, 0, 0)), Tergite("HSd", 1).Out<Line>("HL")[0]);
             Assert.True(Zs(Tergite("InvD", true).Out<Brep>("P")[0]).Max() < 1e-9);
+            // Every hinge side opens off the surface.
+            Assert.All(new[] { 1, 3 }, side => Assert.True(Zs(Tergite("HSd", side).Out<Brep>("P")[0]).Min() > -1e-9));
             Assert.Equal(new Vector3d(0, 1, 0), Tergite("AV", new Vector3d(0, 1, 0)).Out<Plane>("F")[0].XAxis);
+            // Without AlignVector the frame follows the surface's U, here along world Y.
+            var turned = NurbsSurface.CreateFromCorners(new Point3d(0, 0, 0), new Point3d(0, 1, 0), new Point3d(-1, 1, 0), new Point3d(-1, 0, 0));
+            Assert.Equal(new Vector3d(0, 1, 0), Solve(new ElytraTergiteComponent(), "S", turned, "R", 1, "C", 1).Out<Plane>("F")[0].XAxis);
+            // Alae fold modes: the kite's tip (its first corner) rises in mode 1 and dips in mode 2.
+            Assert.True(Zs(Alae("FM", 1).Out<Brep>("P")[0]).First() > 0);
+            Assert.True(Zs(Alae("FM", 2).Out<Brep>("P")[0]).First() < 0);
 
             Assert.Equal(new[] { 75.0, -75 }, Chitin("Alt", true).Out<double>("Ang").Select(a => Math.Round(a, 9)));
             var axis = Chitin("RA", 1).Out<Line>("Ax")[0];
