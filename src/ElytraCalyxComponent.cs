@@ -161,7 +161,7 @@ namespace Elytra
                 bool hasSP = startPt.IsValid;
                 // GrowRadius only applies with a valid StartPoint; a zero or near-zero radius
                 // means fill the whole surface.
-                bool hasGR = hasSP && growR > 2.3283064365386963e-10;
+                bool hasGR = hasSP && growR > RhinoMath.ZeroTolerance;
                 // With no active document, a model tolerance of 0.01 is used for pipe creation.
                 double tol = RhinoDoc.ActiveDoc != null ? RhinoDoc.ActiveDoc.ModelAbsoluteTolerance : 0.01;
                 bool hasRad = radValues != null && radValues.Count > 0;
@@ -236,8 +236,8 @@ namespace Elytra
                     }
                     // A collapsed direction falls back to 1.0 so the normalization below never
                     // divides by zero.
-                    if (mapW < 2.3283064365386963e-10) mapW = 1.0;
-                    if (mapH < 2.3283064365386963e-10) mapH = 1.0;
+                    if (mapW < RhinoMath.ZeroTolerance) mapW = 1.0;
+                    if (mapH < RhinoMath.ZeroTolerance) mapH = 1.0;
 
                     // Two extra columns and rows cover the half-spacing stagger and rounding; the
                     // cap of 300 also keeps column indices well below the VKey multiplier.
@@ -444,7 +444,7 @@ namespace Elytra
                         allActs.Add(new Line(centroid, hubPos));
                     // Pipes are skipped for zero radius or zero lift, since a zero-length pipe
                     // rail cannot be built.
-                    if (showAct && actR > 2.3283064365386963e-10 && activeHub > 1e-6)
+                    if (showAct && actR > RhinoMath.ZeroTolerance && activeHub > 1e-6)
                     {
                         try
                         {
@@ -483,7 +483,7 @@ namespace Elytra
                         }
                         // Actuator pipes follow the same tiny-radius cutoff as the centre
                         // actuator.
-                        if (actR > 2.3283064365386963e-10)
+                        if (actR > RhinoMath.ZeroTolerance)
                         {
                             for (int i = 0; i < 3; i++)
                             {
@@ -550,7 +550,7 @@ namespace Elytra
                         var tri2 = SafeTri(vA, vHub, vD, normal);
 
                         // extrude after flat build
-                        if (panelThk > 2.3283064365386963e-10)
+                        if (panelThk > RhinoMath.ZeroTolerance)
                         {
                             // Thickening follows the possibly flipped normal, so FlipNormal also
                             // flips the extrusion side.
@@ -591,7 +591,7 @@ namespace Elytra
                         // panels move.
                         var fCrv = new PolylineCurve(new Point3d[] { verts[0], verts[1], verts[2], verts[0] });
                         allFrames.Add(fCrv);
-                        if (frameR > 2.3283064365386963e-10)
+                        if (frameR > RhinoMath.ZeroTolerance)
                         {
                             try
                             {
@@ -741,7 +741,7 @@ namespace Elytra
             double dl = d.Length;
             // A corner already on the centre is returned unchanged, avoiding a zero-length
             // unitize.
-            if (dl < 2.3283064365386963e-10) return pt;
+            if (dl < RhinoMath.ZeroTolerance) return pt;
             d.Unitize();
             // Cap inset so triangles don't collapse
             double maxInset = dl * 0.3;
