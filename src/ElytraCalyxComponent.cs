@@ -665,7 +665,7 @@ namespace Elytra
         // ==============================
         // Vertex key for dictionary (packs row,col into long)
         // ==============================
-        private static long VKey(int r, int c) { return (long)r * 100000L + (long)c; }
+        private static long VKey(int r, int c) { return r * 100000L + c; }
 
         // ==============================
         // Triangle module data

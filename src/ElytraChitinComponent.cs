@@ -668,10 +668,6 @@ namespace Elytra
                                 connPtList.Add(rotAxisStart);
                                 connPtList.Add(rotAxisEnd);
 
-                                // Store connection points (both ends of rotation axis)
-                                Point3d connPt1 = rotAxisStart;
-                                Point3d connPt2 = rotAxisEnd;
-
                                 // Rotate the louver about its axis through the pivot
                                 if (Math.Abs(ang) > 1e-10)
                                 {
@@ -695,8 +691,8 @@ namespace Elytra
                                 {
                                     GH_Path tg = new GH_Path(validIdx);
                                     treeAxList.Add(rotAxis, tg);
-                                    treeConnPtList.Add(connPt1, tg);
-                                    treeConnPtList.Add(connPt2, tg);
+                                    treeConnPtList.Add(rotAxisStart, tg);
+                                    treeConnPtList.Add(rotAxisEnd, tg);
                                     List<Brep> singletonBreps = new List<Brep> { louverGeo };
                                     foreach (Curve edgeCrv in ElytraUtils.GetAllEdges(singletonBreps))
                                     {

@@ -333,9 +333,6 @@ namespace Elytra
                             Vector3d perpDir = Vector3d.CrossProduct(normal, petalDir);
                             perpDir.Unitize();
 
-                            // The fold radius: distance from hub center to where the petal connects
-                            double apothem = circumR;
-
                             for (int p = 0; p < petalCount; p++)
                             {
                                 double petalAngle = anglePerPetal * p;
@@ -366,7 +363,7 @@ namespace Elytra
                                     dir2.Unitize();
 
                                     // Vertices at the module radius, inset by half the clearance
-                                    double hexRadius = apothem - clearance * 0.5;
+                                    double hexRadius = circumR - clearance * 0.5;
                                     if (hexRadius < 0.01) hexRadius = 0.01;
 
                                     p1 = center + dir1 * hexRadius;
@@ -376,7 +373,7 @@ namespace Elytra
                                     double midAngle = (angle1 + angle2) / 2.0;
                                     Vector3d dirMid = petalDir * Math.Cos(midAngle) + perpDir * Math.Sin(midAngle);
                                     dirMid.Unitize();
-                                    double apexRadius = apothem * innerRatio;
+                                    double apexRadius = circumR * innerRatio;
                                     // The apex is also inset by half the clearance and never drops
                                     // below 0.01 from the hub, so an inner ratio of 0 still gives
                                     // a valid triangle.
@@ -385,7 +382,7 @@ namespace Elytra
                                 else
                                 {
                                     // FALLBACK: non-6 counts, use boundary-aware radius
-                                    double localR = HexBoundaryRadius(apothem, petalAngle) - clearance * 0.5;
+                                    double localR = HexBoundaryRadius(circumR, petalAngle) - clearance * 0.5;
                                     if (localR < 0.01) localR = 0.01;
 
                                     // Compute minimum useful width
@@ -412,7 +409,7 @@ namespace Elytra
                                         // overlapping. The value passed on is the cap expressed as
                                         // a fraction of the p1–p3 edge length.
                                         double maxSag = Math.PI / petalCount;
-                                        double maxBulge = apothem * Math.Sin(maxSag) * 0.5;
+                                        double maxBulge = circumR * Math.Sin(maxSag) * 0.5;
                                         double edgeLen = p1.DistanceTo(p3);
                                         double proposedBulge = curveBulge * edgeLen;
                                         // A zero-length edge yields zero bulge instead of dividing
