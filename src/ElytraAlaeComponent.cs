@@ -40,10 +40,10 @@ namespace Elytra
             // 0. Surface(s) — List access
             pManager.AddSurfaceParameter("Surfaces", "S", "Façade surface(s)", GH_ParamAccess.list);
 
-            // 1. Rows (was Height) — modules per column (vertical)
+            // 1. Rows — modules per column (vertical)
             pManager.AddIntegerParameter("Rows", "R", "Rows per surface", GH_ParamAccess.item, 10);
 
-            // 2. Columns (was Width) — modules per row (horizontal)
+            // 2. Columns — modules per row (horizontal)
             pManager.AddIntegerParameter("Columns", "C", "Columns per surface", GH_ParamAccess.item, 10);
 
             // 3. Cell size — module spacing (0 = auto-fit)
@@ -139,8 +139,8 @@ namespace Elytra
             {
                 // ---- Inputs ----
                 var surfaces      = new List<Surface>();
-                int height        = 10;
-                int width         = 10;
+                int rows          = 10;
+                int cols          = 10;
                 double panelSize  = 0.0;
                 double clearance  = 0.03;
                 double maxFold   = 75.0;
@@ -168,8 +168,8 @@ namespace Elytra
                     return;
                 }
 
-                DA.GetData(1, ref height);
-                DA.GetData(2, ref width);
+                DA.GetData(1, ref rows);
+                DA.GetData(2, ref cols);
                 DA.GetData(3, ref panelSize);
                 DA.GetData(4, ref clearance);
                 DA.GetData(5, ref maxFold);
@@ -187,14 +187,14 @@ namespace Elytra
                 DA.GetData(17, ref outputMesh);
                 DA.GetData(18, ref pipeRadius);
                 DA.GetData(19, ref alignVector);
-                bool includeModules = false;
-                DA.GetData(20, ref includeModules);
+                bool groupByPanel = false;
+                DA.GetData(20, ref groupByPanel);
                 DA.GetData(21, ref invertRad);
                 DA.GetData(22, ref flipNormal);
 
                 // ---- Clamp ----
-                height      = Math.Max(1, height);
-                width       = Math.Max(1, width);
+                rows        = Math.Max(1, rows);
+                cols        = Math.Max(1, cols);
                 panelSize   = Math.Max(0.0, panelSize);
                 clearance   = Math.Max(0.0, clearance);
                 maxFold     = Math.Max(0.0, maxFold);
@@ -231,7 +231,7 @@ namespace Elytra
                 var outAngles  = new List<double>();
                 var outPipes   = new List<Brep>();
 
-                // Per-module tree outputs — populated when includeModules=true. Branch {i}
+                // Per-module tree outputs — populated when groupByPanel=true. Branch {i}
                 // holds the items of module i.
                 var modPanels = new DataTree<Brep>();
                 var modAngles = new DataTree<double>();
@@ -244,10 +244,10 @@ namespace Elytra
                 for (int s = 0; s < surfaces.Count; s++)
                 {
                     var srf = surfaces[s];
-                    // A null surface still uses up height × width module indices, so modules on
+                    // A null surface still uses up rows × cols module indices, so modules on
                     // later surfaces keep the same radiation/openness lookups and branch paths
                     // they would have if it were valid.
-                    if (srf == null) { totalModules += height * width; continue; }
+                    if (srf == null) { totalModules += rows * cols; continue; }
 
                     var udom = srf.Domain(0);
                     var vdom = srf.Domain(1);
@@ -260,9 +260,9 @@ namespace Elytra
                     if (baseSize < 0.01)
                     {
                         var hPlus  = srf.PointAt(udom.ParameterAt(0),         vdom.ParameterAt(0.5));
-                        var hPlus2 = srf.PointAt(udom.ParameterAt(1.0 / width), vdom.ParameterAt(0.5));
+                        var hPlus2 = srf.PointAt(udom.ParameterAt(1.0 / cols), vdom.ParameterAt(0.5));
                         var vPlus  = srf.PointAt(udom.ParameterAt(0.5),        vdom.ParameterAt(0));
-                        var vPlus2 = srf.PointAt(udom.ParameterAt(0.5),        vdom.ParameterAt(1.0 / height));
+                        var vPlus2 = srf.PointAt(udom.ParameterAt(0.5),        vdom.ParameterAt(1.0 / rows));
                         double gridSpacingH = hPlus.DistanceTo(hPlus2);
                         double gridSpacingV = vPlus.DistanceTo(vPlus2);
                         baseSize = Math.Min(gridSpacingH, gridSpacingV);
@@ -271,16 +271,16 @@ namespace Elytra
 
                     double halfSize = baseSize * 0.5;
 
-                    for (int row = 0; row < height; row++)
+                    for (int row = 0; row < rows; row++)
                     {
-                        double u0 = (row + 0.5) / height;
+                        double u0 = (row + 0.5) / rows;
 
-                        for (int col = 0; col < width; col++)
+                        for (int col = 0; col < cols; col++)
                         {
                             // Odd rows shift half a column so the hexes interlock like brickwork;
-                            // with width 10, row 1 starts at v0 = 0.1 instead of 0.05.
-                            double brickOffset = (row % 2 == 1) ? 0.5 / width : 0.0;
-                            double v0 = (col + 0.5) / width + brickOffset;
+                            // with 10 columns, row 1 starts at v0 = 0.1 instead of 0.05.
+                            double brickOffset = (row % 2 == 1) ? 0.5 / cols : 0.0;
+                            double v0 = (col + 0.5) / cols + brickOffset;
                             // The shifted last column wraps to the start of the row: v0 = 0.95 +
                             // 0.05 = 1.0 is kept, anything past 1.0 is folded back, so the
                             // parameter stays within 0..1.
@@ -373,13 +373,13 @@ namespace Elytra
                             {
                                 // Even hexVert = kite tip, neighbouring midpoints = hinge ends,
                                 // hub = center.
-                                Point3d M0_start = hexVerts[tri * 2];
+                                Point3d kiteTip    = hexVerts[tri * 2];
                                 // For kite tri, the tip is hexVerts[2·tri], and the hinge ends are
                                 // the midpoints of the two edges that meet at that tip. (2·tri +
                                 // 5) % 6 is the edge before the tip; for tri 0 that is edge 5.
-                                Point3d M0_end   = midpoints[(tri * 2 + 5) % 6];
-                                Point3d M1_start = midpoints[(tri * 2)];
-                                Point3d M1_end   = hub;
+                                Point3d hingeStart = midpoints[(tri * 2 + 5) % 6];
+                                Point3d hingeEnd   = midpoints[(tri * 2)];
+                                Point3d kiteHub    = hub;
 
                                 // Clearance inset — shift each vertex toward the kite's
                                 // own centroid so adjacent panels don't touch at shared
@@ -390,24 +390,24 @@ namespace Elytra
                                     // taken before any inset, so every corner moves toward the
                                     // same point.
                                     var kiteCentroid = new Point3d(
-                                        (M0_start.X + M0_end.X + M1_start.X + M1_end.X) * 0.25,
-                                        (M0_start.Y + M0_end.Y + M1_start.Y + M1_end.Y) * 0.25,
-                                        (M0_start.Z + M0_end.Z + M1_start.Z + M1_end.Z) * 0.25);
-                                    M0_start = Inset(M0_start, kiteCentroid, clearance);
-                                    M0_end   = Inset(M0_end,   kiteCentroid, clearance);
-                                    M1_start = Inset(M1_start, kiteCentroid, clearance);
-                                    M1_end   = Inset(M1_end,   kiteCentroid, clearance);
+                                        (kiteTip.X + hingeStart.X + hingeEnd.X + kiteHub.X) * 0.25,
+                                        (kiteTip.Y + hingeStart.Y + hingeEnd.Y + kiteHub.Y) * 0.25,
+                                        (kiteTip.Z + hingeStart.Z + hingeEnd.Z + kiteHub.Z) * 0.25);
+                                    kiteTip    = Inset(kiteTip,    kiteCentroid, clearance);
+                                    hingeStart = Inset(hingeStart, kiteCentroid, clearance);
+                                    hingeEnd   = Inset(hingeEnd,   kiteCentroid, clearance);
+                                    kiteHub    = Inset(kiteHub,    kiteCentroid, clearance);
                                 }
 
                                 // The two triangles split the kite along the tip-to-hub diagonal.
-                                // Both share M0_start and M1_end, which is the axis the spin step
+                                // Both share kiteTip and kiteHub, which is the axis the spin step
                                 // below rotates about.
-                                Brep triA2 = ElytraUtils.MakeTri(M0_start, M0_end, M1_end, tol);
-                                Brep triB2 = ElytraUtils.MakeTri(M0_start, M1_end, M1_start, tol);
+                                Brep triA = ElytraUtils.MakeTri(kiteTip, hingeStart, kiteHub, tol);
+                                Brep triB = ElytraUtils.MakeTri(kiteTip, kiteHub, hingeEnd, tol);
 
                                 // A kite is skipped only when both triangles fail. If just one is
                                 // null, the other is still folded and emitted on its own.
-                                if (triA2 == null && triB2 == null) continue;
+                                if (triA == null && triB == null) continue;
 
                                 Transform tFold = Transform.Identity;
 
@@ -417,12 +417,12 @@ namespace Elytra
                                     // The hinge runs between the two edge midpoints, so in mode 0
                                     // the tip swings about that line and the hub corner lies on
                                     // the far side.
-                                    Vector3d hingeEdge = M1_start - M0_end;
+                                    Vector3d hingeEdge = hingeEnd - hingeStart;
                                     if (hingeEdge.Unitize())
                                     {
                                         if (foldMode == 0)
                                         {
-                                            Vector3d hingeToApex = M0_start - M0_end;
+                                            Vector3d hingeToApex = kiteTip - hingeStart;
                                             // The sign of (hinge × hinge-to-tip) · normal picks a
                                             // rotation direction so the tip moves along +normal,
                                             // off the surface, whatever the winding of the kite.
@@ -430,7 +430,7 @@ namespace Elytra
                                                 Vector3d.CrossProduct(hingeEdge, hingeToApex),
                                                 normal) >= 0) ? 1.0 : -1.0;
                                             tFold = Transform.Rotation(
-                                                hingeDir * foldAngle, hingeEdge, M0_end);
+                                                hingeDir * foldAngle, hingeEdge, hingeStart);
                                         }
                                         else
                                         {
@@ -439,8 +439,8 @@ namespace Elytra
                                             // the hinge midpoint. If the tip lies on the normal
                                             // line through the hub, outDir cannot be unitized and
                                             // the kite stays unfolded.
-                                            Point3d hingeMid = Mid(M0_end, M1_start);
-                                            Vector3d outDir = M0_start - hub;
+                                            Point3d hingeMid = Mid(hingeStart, hingeEnd);
+                                            Vector3d outDir = kiteTip - hub;
                                             outDir -= normal * Vector3d.Multiply(outDir, normal);
                                             if (outDir.Unitize())
                                             {
@@ -461,8 +461,8 @@ namespace Elytra
                                             }
                                         }
 
-                                        if (triA2 != null) triA2.Transform(tFold);
-                                        if (triB2 != null) triB2.Transform(tFold);
+                                        if (triA != null) triA.Transform(tFold);
+                                        if (triB != null) triB.Transform(tFold);
                                     }
                                 }
 
@@ -472,11 +472,11 @@ namespace Elytra
                                 double halfFold = foldAngle * 0.5;
                                 if (halfFold > RhinoMath.ZeroTolerance)
                                 {
-                                    Vector3d spinAxis = M1_end - M0_start;
+                                    Vector3d spinAxis = kiteHub - kiteTip;
                                     if (spinAxis.Unitize())
                                     {
                                         // The spin axis and pivot follow the folded kite.
-                                        Point3d spinPivot = M0_start;
+                                        Point3d spinPivot = kiteTip;
                                         // The diagonal is measured on the unfolded corners, so it
                                         // is carried through tFold to lie on the already folded
                                         // triangles. If the hinge could not be unitized, tFold is
@@ -490,8 +490,8 @@ namespace Elytra
                                         Transform spinFwd = Transform.Rotation(-halfFold, spinAxis, spinPivot);
                                         Transform spinBwd = Transform.Rotation( halfFold, spinAxis, spinPivot);
 
-                                        if (triA2 != null) triA2.Transform(spinFwd);
-                                        if (triB2 != null) triB2.Transform(spinBwd);
+                                        if (triA != null) triA.Transform(spinFwd);
+                                        if (triB != null) triB.Transform(spinBwd);
                                     }
                                 }
 
@@ -499,29 +499,29 @@ namespace Elytra
                                 // Appending both triangles makes one Brep per kite. If the result
                                 // has no faces or Append throws, the two triangles are emitted
                                 // separately, so one kite may add one or two panels.
-                                if (joinPanels && triA2 != null && triB2 != null)
+                                if (joinPanels && triA != null && triB != null)
                                 {
                                     try
                                     {
                                         var joined = new Brep();
-                                        joined.Append(triA2);
-                                        joined.Append(triB2);
+                                        joined.Append(triA);
+                                        joined.Append(triB);
                                         if (joined.Faces.Count > 0) outPanels.Add(joined);
-                                        else { outPanels.Add(triA2); outPanels.Add(triB2); }
+                                        else { outPanels.Add(triA); outPanels.Add(triB); }
                                     }
-                                    catch { outPanels.Add(triA2); outPanels.Add(triB2); }
+                                    catch { outPanels.Add(triA); outPanels.Add(triB); }
                                 }
                                 else
                                 {
-                                    if (triA2 != null) outPanels.Add(triA2);
-                                    if (triB2 != null) outPanels.Add(triB2);
+                                    if (triA != null) outPanels.Add(triA);
+                                    if (triB != null) outPanels.Add(triB);
                                 }
 
                                 // One angle per emitted kite.
                                 outAngles.Add(RhinoMath.ToDegrees(foldAngle));
 
                                 // Per-module tagging (identified by GH path {totalModules})
-                                if (includeModules)
+                                if (groupByPanel)
                                 {
                                     var kiteKey = new GH_Path(totalModules);
                                     // Every Brep this kite added goes to its module's branch, so
@@ -538,7 +538,7 @@ namespace Elytra
                                 outHubs.Add(hub);
                                 outLines.Add(new Line(hub, mastTip));
 
-                                if (includeModules)
+                                if (groupByPanel)
                                 {
                                     var hubKey = new GH_Path(totalModules);
                                     modHubs.Add(hub, hubKey);
@@ -585,7 +585,7 @@ namespace Elytra
                             }
 
                             // Per-module pipe bucket
-                            if (includeModules && outPipes.Count > basePipeIdx)
+                            if (groupByPanel && outPipes.Count > basePipeIdx)
                             {
                                 var pipeKey = new GH_Path(totalModules);
                                 for (int pp = basePipeIdx; pp < outPipes.Count; pp++)
@@ -598,7 +598,7 @@ namespace Elytra
                 }
 
                 // Grouped output: one branch per module.
-                if (includeModules)
+                if (groupByPanel)
                 {
                     DA.SetDataTree(0, modPanels);
                     DA.SetDataTree(1, modAngles);
