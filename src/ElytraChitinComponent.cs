@@ -325,38 +325,38 @@ namespace Elytra
                 DA.GetData(26, ref groupByPanel);
 
                 // AlignVector — world-anchored direction for the louver frame. Optional.
-                Vector3d gloAlignVector = new Vector3d(1, 0, 0);
-                DA.GetData(27, ref gloAlignVector);
+                Vector3d alignVector = new Vector3d(1, 0, 0);
+                DA.GetData(27, ref alignVector);
 
                 // ========== BROADCASTING ==========
 
                 int totalCount = R * C * surfaces.Count;
 
                 // Broadcast opennessCeil
-                var ngOpennessCeil = ElytraUtils.NormalizeOpenness(opennessCeil);
+                var normOpennessCeil = ElytraUtils.NormalizeOpenness(opennessCeil);
                 // Broadcaster lookups use the running element index, so the ceiling list lines up
                 // with cells across all surfaces (R × C per surface).
-                Func<int, int, double> oceilB = ElytraUtils.MakeBroadcaster(ngOpennessCeil, totalCount, 1);
+                Func<int, int, double> opennessCeilAt = ElytraUtils.MakeBroadcaster(normOpennessCeil, totalCount, 1);
 
                 // Broadcast GlobalRadiation (scalar or per-panel)
-                bool bcRad = (radKWhm2 != null && radKWhm2.Count > 0);
+                bool hasRad = (radKWhm2 != null && radKWhm2.Count > 0);
 
                 // Build spatial index once for RadPoints (avoid O(n²) in loop)
-                bool bcPtRad = bcRad && (radPts != null && radPts.Count == radKWhm2.Count);
+                bool hasRadPts = hasRad && (radPts != null && radPts.Count == radKWhm2.Count);
                 // The tree is built only when every point has a matching radiation value;
                 // otherwise radiation is looked up by index.
-                RTree ptRadTree = bcPtRad ? ElytraUtils.BuildRadTree(radPts) : null;
+                RTree ptRadTree = hasRadPts ? ElytraUtils.BuildRadTree(radPts) : null;
 
                 // ========== OUTPUT LISTS ==========
 
-                List<Brep> aBrepList = new List<Brep>();          // Closed breps (for area/edge calculations)
-                List<GeometryBase> aDispList = new List<GeometryBase>(); // Display geometry (meshes if outputMesh=true)
+                List<Brep> brepList = new List<Brep>();          // Closed breps (for area/edge calculations)
+                List<GeometryBase> dispList = new List<GeometryBase>(); // Display geometry (meshes if outputMesh=true)
                 List<Line> axList = new List<Line>();
                 List<Point3d> pivotPtList = new List<Point3d>();  // Pivot points (at rotation axis center)
-                List<double> gloList = new List<double>();
-                List<Plane> pnList = new List<Plane>();
+                List<double> angleList = new List<double>();
+                List<Plane> frameList = new List<Plane>();
                 List<Curve> allEdgeOutlines = new List<Curve>();
-                List<Vector3d> nmList = new List<Vector3d>();
+                List<Vector3d> normalList = new List<Vector3d>();
                 List<Point3d> uvList = new List<Point3d>();
                 List<Point3d> connPtList = new List<Point3d>();   // Connection points at axis ends
                 List<int> rowIdxList = new List<int>();
@@ -365,10 +365,10 @@ namespace Elytra
                 // Data trees for GroupByPanel mode (keyed by panel index).
                 DataTree<GeometryBase> treeDispList = new DataTree<GeometryBase>();
                 DataTree<Line> treeAxList = new DataTree<Line>();
-                DataTree<double> treeGloList = new DataTree<double>();
+                DataTree<double> treeAngleList = new DataTree<double>();
                 DataTree<Point3d> treePivotPtList = new DataTree<Point3d>();
-                DataTree<Plane> treePnList = new DataTree<Plane>();
-                DataTree<Vector3d> treeNmList = new DataTree<Vector3d>();
+                DataTree<Plane> treeFrameList = new DataTree<Plane>();
+                DataTree<Vector3d> treeNormalList = new DataTree<Vector3d>();
                 DataTree<Curve> treeAllEdgeOutlines = new DataTree<Curve>();
                 DataTree<Point3d> treeUvList = new DataTree<Point3d>();
                 DataTree<Point3d> treeConnPtList = new DataTree<Point3d>();
@@ -379,16 +379,16 @@ namespace Elytra
                 double tol = ElytraUtils.GetTolerance();
 
                 // Running element index (skipped cells also advance it)
-                int validIdx = 0;
+                int cellIdx = 0;
 
                 // Sum and count of per-louver closed fractions (1 − eased openness) feed the
                 // CoverageRatio output.
-                double degenAreaSum = 0.0;
-                int degenAreaCount = 0;
+                double closedFractionSum = 0.0;
+                int closedFractionCount = 0;
 
                 foreach (Surface srf in surfaces)
                 {
-                    // Null surfaces are skipped without advancing validIdx, so later surfaces
+                    // Null surfaces are skipped without advancing cellIdx, so later surfaces
                     // shift down in the broadcast index.
                     if (srf == null) continue;
 
@@ -405,21 +405,21 @@ namespace Elytra
                     // 0.5.
                     if (cw < 0.01 || ch < 0.01)
                     {
-                        Point3d dbgOrigin = srf.PointAt(domU.ParameterAt(0), domV.ParameterAt(0.5));
-                        Point3d dbgU = srf.PointAt(domU.ParameterAt(1.0 / C), domV.ParameterAt(0.5));
-                        Point3d dbgCenter = srf.PointAt(domU.ParameterAt(0.5), domV.ParameterAt(0.0));
-                        Point3d dbgV = srf.PointAt(domU.ParameterAt(0.5), domV.ParameterAt(1.0 / R));
+                        Point3d colStepStart = srf.PointAt(domU.ParameterAt(0), domV.ParameterAt(0.5));
+                        Point3d colStepEnd = srf.PointAt(domU.ParameterAt(1.0 / C), domV.ParameterAt(0.5));
+                        Point3d rowStepStart = srf.PointAt(domU.ParameterAt(0.5), domV.ParameterAt(0.0));
+                        Point3d rowStepEnd = srf.PointAt(domU.ParameterAt(0.5), domV.ParameterAt(1.0 / R));
 
-                        double diagU = dbgOrigin.DistanceTo(dbgU);
-                        double diagV = dbgCenter.DistanceTo(dbgV);
+                        double colStep = colStepStart.DistanceTo(colStepEnd);
+                        double rowStep = rowStepStart.DistanceTo(rowStepEnd);
 
                         if (cw < 0.01)
                         {
-                            cw = Math.Max(0.1, diagU);
+                            cw = Math.Max(0.1, colStep);
                         }
                         if (ch < 0.01)
                         {
-                            ch = Math.Max(0.1, diagV);
+                            ch = Math.Max(0.1, rowStep);
                         }
                     }
 
@@ -445,11 +445,11 @@ namespace Elytra
                             double baseV = gridVRange / R;
                             // Brick offset shifts odd rows by half a column step in U. With C = 4
                             // and no inset, the step is 0.25, so the shift is 0.125.
-                            double vOffset = (brickOffset && (row % 2 == 1)) ? 0.5 * baseU : 0.0;
+                            double uOffset = (brickOffset && (row % 2 == 1)) ? 0.5 * baseU : 0.0;
 
                             // The cell centre sits at half a step past the column start. For
                             // column 0 with C = 4, u = 0.125.
-                            double u = gridUMin + (col + 0.5) * baseU + vOffset;
+                            double u = gridUMin + (col + 0.5) * baseU + uOffset;
                             double v = gridVMin + (row + 0.5) * baseV;
 
                             // Wrap u if it reaches gridUMax (for broken brick end columns)
@@ -457,39 +457,39 @@ namespace Elytra
 
                             // Evaluate surface frame at this UV position
                             Point3d pivotPt;
-                            Vector3d du, dv, normal;
-                            // Cells that fail to evaluate still advance validIdx, so radiation and
+                            Vector3d srfNormal, uDir, vDir;
+                            // Cells that fail to evaluate still advance cellIdx, so radiation and
                             // ceiling indices keep tracking grid position and tree paths can have
                             // gaps.
-                            if (!ElytraUtils.EvaluateSurface(srf, u, v, out pivotPt, out du, out dv, out normal))
+                            if (!ElytraUtils.EvaluateSurface(srf, u, v, out pivotPt, out srfNormal, out uDir, out vDir))
                             {
-                                validIdx++;
+                                cellIdx++;
                                 continue;
                             }
 
                             // ----- AlignVector override -----
-                            // Validate all candidates before mutating (normal, dv).
-                            if (gloAlignVector.Length > 1e-10)
+                            // Validate all candidates before mutating (uDir, vDir).
+                            if (alignVector.Length > 1e-10)
                             {
-                                // Projects AlignVector onto the plane normal to du, so the new dv
-                                // is perpendicular to u. With du = (1,0,0) and AV = (1,1,0), dv =
-                                // (0,1,0) and normal = (0,0,1).
-                                Vector3d uUnit = du;
-                                if (uUnit.Unitize())
+                                // Projects AlignVector onto the plane normal to srfNormal, so the
+                                // new uDir lies in that plane. With srfNormal = (1,0,0) and AV =
+                                // (1,1,0), uDir = (0,1,0) and vDir = (0,0,1).
+                                Vector3d nUnit = srfNormal;
+                                if (nUnit.Unitize())
                                 {
-                                    Vector3d alignPerp = gloAlignVector - gloAlignVector * uUnit * uUnit;
-                                    // If AV is parallel to du, the projection vanishes and the
-                                    // surface frame is kept unchanged.
+                                    Vector3d alignPerp = alignVector - alignVector * nUnit * nUnit;
+                                    // If AV is parallel to srfNormal, the projection vanishes and
+                                    // the surface frame is kept unchanged.
                                     if (alignPerp.Length > 1e-10 && alignPerp.Unitize())
                                     {
-                                        Vector3d candidateNormal = Vector3d.CrossProduct(uUnit, alignPerp);
-                                        if (candidateNormal.Length > 1e-10 && candidateNormal.Unitize())
+                                        Vector3d candidateV = Vector3d.CrossProduct(nUnit, alignPerp);
+                                        if (candidateV.Length > 1e-10 && candidateV.Unitize())
                                         {
-                                            // dv and normal are overwritten only after every
+                                            // uDir and vDir are overwritten only after every
                                             // candidate has unitized, so a partial failure never
                                             // leaves a mixed frame.
-                                            dv = alignPerp;
-                                            normal = candidateNormal;
+                                            uDir = alignPerp;
+                                            vDir = candidateV;
                                         }
                                     }
                                 }
@@ -516,12 +516,12 @@ namespace Elytra
                                     extentX = Math.Max(0.01, extentX);
                                     extentY = Math.Max(0.01, extentY);
 
-                                    // Diamond tips lie on the normal and dv axes, so the two
+                                    // Diamond tips lie on the vDir and uDir axes, so the two
                                     // diagonals are 2 × extentY and 2 × extentX.
-                                    Point3d corner1 = pivotPt + normal * extentY;
-                                    Point3d corner2 = pivotPt - normal * extentY;
-                                    Point3d corner3 = pivotPt - dv * extentX;
-                                    Point3d corner4 = pivotPt + dv * extentX;
+                                    Point3d corner1 = pivotPt + vDir * extentY;
+                                    Point3d corner2 = pivotPt - vDir * extentY;
+                                    Point3d corner3 = pivotPt - uDir * extentX;
+                                    Point3d corner4 = pivotPt + uDir * extentX;
 
                                     louverGeo = ElytraUtils.MakeQuad(corner1, corner4, corner2, corner3, tol);
                                     break;
@@ -532,10 +532,10 @@ namespace Elytra
                                     extentX = Math.Max(0.01, extentX);
                                     extentY = Math.Max(0.01, extentY);
 
-                                    Point3d rCorner1 = pivotPt + dv * extentX + normal * extentY;
-                                    Point3d rCorner2 = pivotPt + dv * extentX - normal * extentY;
-                                    Point3d rCorner3 = pivotPt - dv * extentX - normal * extentY;
-                                    Point3d rCorner4 = pivotPt - dv * extentX + normal * extentY;
+                                    Point3d rCorner1 = pivotPt + uDir * extentX + vDir * extentY;
+                                    Point3d rCorner2 = pivotPt + uDir * extentX - vDir * extentY;
+                                    Point3d rCorner3 = pivotPt - uDir * extentX - vDir * extentY;
+                                    Point3d rCorner4 = pivotPt - uDir * extentX + vDir * extentY;
 
                                     louverGeo = ElytraUtils.MakeQuad(rCorner1, rCorner2, rCorner3, rCorner4, tol);
                                     break;
@@ -545,7 +545,7 @@ namespace Elytra
                                     extentY = ch / 2.0 * lhRatio - cl;
                                     extentX = Math.Max(0.01, extentX);
                                     extentY = Math.Max(0.01, extentY);
-                                    louverGeo = ElytraUtils.MakeEllipse(pivotPt, dv, normal, extentX, extentY, tol);
+                                    louverGeo = ElytraUtils.MakeEllipse(pivotPt, uDir, vDir, extentX, extentY, tol);
                                     break;
 
                                 case 3: // Hexagon (decorative only — cannot achieve full tiling on rectangular grid)
@@ -555,50 +555,50 @@ namespace Elytra
                                     extentY = Math.Max(0.01, extentY);
                                     // Use smaller extent for circumradius to keep hexagon inside cell
                                     double hexRadius = Math.Min(extentX, extentY);
-                                    louverGeo = ElytraUtils.MakeHexagon(pivotPt, dv, du, hexRadius, tol);
+                                    louverGeo = ElytraUtils.MakeHexagon(pivotPt, uDir, srfNormal, hexRadius, tol);
                                     break;
                             }
 
-                            // Shapes that fail to build are skipped but still advance validIdx, as
+                            // Shapes that fail to build are skipped but still advance cellIdx, as
                             // with evaluation failures.
                             if (louverGeo == null)
                             {
-                                validIdx++;
+                                cellIdx++;
                                 continue;
                             }
 
                                 // Store base data for this louver
                                 pivotPtList.Add(pivotPt);
-                                // The Normals output receives du, and extrusion below uses du as
-                                // well.
-                                nmList.Add(du);
+                                // The Normals output receives srfNormal, and extrusion below uses
+                                // it as well.
+                                normalList.Add(srfNormal);
                                 uvList.Add(new Point3d(u, v, 0));
                                 rowIdxList.Add(row);
                                 colIdxList.Add(col);
-                                pnList.Add(new Plane(pivotPt, dv, normal));
+                                frameList.Add(new Plane(pivotPt, uDir, vDir));
 
                                 // Parallel data tree branches for GroupByPanel=true.
                                 if (groupByPanel)
                                 {
-                                    // Tree paths use validIdx, so branch {i} matches the broadcast
+                                    // Tree paths use cellIdx, so branch {i} matches the broadcast
                                     // index of that cell.
-                                    GH_Path tg = new GH_Path(validIdx);
+                                    GH_Path tg = new GH_Path(cellIdx);
                                     treePivotPtList.Add(pivotPt, tg);
-                                    treeNmList.Add(du, tg);
+                                    treeNormalList.Add(srfNormal, tg);
                                     treeUvList.Add(new Point3d(u, v, 0), tg);
                                     treeRowIdxList.Add(row, tg);
                                     treeColIdxList.Add(col, tg);
-                                    treePnList.Add(new Plane(pivotPt, dv, normal), tg);
+                                    treeFrameList.Add(new Plane(pivotPt, uDir, vDir), tg);
                                 }
 
-                                // Give the louver thickness along du (symmetric or one-sided)
+                                // Give the louver thickness along srfNormal (symmetric or one-sided)
                                 if (thick > 0)
                                 {
                                     Brep extruded;
                                     if (symmetricExtrude)
-                                        extruded = ElytraUtils.ExtrudeBrepSymmetric(louverGeo, du, thick, tol);
+                                        extruded = ElytraUtils.ExtrudeBrepSymmetric(louverGeo, srfNormal, thick, tol);
                                     else
-                                        extruded = ElytraUtils.ExtrudeBrep(louverGeo, du * thick, tol);
+                                        extruded = ElytraUtils.ExtrudeBrep(louverGeo, srfNormal * thick, tol);
                                     if (extruded != null)
                                         louverGeo = extruded;
                                 }
@@ -607,12 +607,12 @@ namespace Elytra
 
                                 // Sample radiation at the pivot and remap it to openness
                                 double radSpatial = 1.0;
-                                if (bcRad)
+                                if (hasRad)
                                 {
                                     // Spatial lookup searches within three cell widths of the
                                     // pivot. Without RadPoints, the value comes from the list by
                                     // element index.
-                                    radSpatial = ElytraUtils.GetRadSpatial(pivotPt, validIdx, radKWhm2, radPts, bcPtRad, ptRadTree, cw * 3.0);
+                                    radSpatial = ElytraUtils.GetRadSpatial(pivotPt, cellIdx, radKWhm2, radPts, hasRadPts, ptRadTree, cw * 3.0);
                                     radSpatial = ElytraUtils.SolarRemap(radSpatial, radLow, radHigh, opennessAtRadLow, opennessAtRadHigh);
                                 }
                                 // Inversion flips the radiation response alone, before the ceiling
@@ -620,18 +620,18 @@ namespace Elytra
                                 if (invertRadResponse) radSpatial = 1.0 - radSpatial;
 
                                 // Combine solar openness with openness ceiling
-                                bool hasCeilList = ngOpennessCeil.Count > 0;
+                                bool hasCeilList = normOpennessCeil.Count > 0;
 
                                 double opennessBase;
                                 // When both radiation and a ceiling exist, the smaller openness
                                 // wins, so the ceiling can only close a louver further.
-                                if (hasCeilList && bcRad)
+                                if (hasCeilList && hasRad)
                                 {
-                                    opennessBase = Math.Min(ElytraUtils.Clamp01(radSpatial), ElytraUtils.Clamp01(oceilB(validIdx, 0)));
+                                    opennessBase = Math.Min(ElytraUtils.Clamp01(radSpatial), ElytraUtils.Clamp01(opennessCeilAt(cellIdx, 0)));
                                 }
                                 else if (hasCeilList)
                                 {
-                                    opennessBase = ElytraUtils.Clamp01(oceilB(validIdx, 0));
+                                    opennessBase = ElytraUtils.Clamp01(opennessCeilAt(cellIdx, 0));
                                 }
                                 else
                                 {
@@ -641,8 +641,8 @@ namespace Elytra
                                 opennessBase = ElytraUtils.ApplyEasing(opennessBase, easeMode);
 
                                 // Accumulate closed fraction for the coverage ratio
-                                degenAreaSum += 1.0 - opennessBase;
-                                degenAreaCount++;
+                                closedFractionSum += 1.0 - opennessBase;
+                                closedFractionCount++;
                                 // Openness is in 0–1 after clamping and easing, so the angle stays
                                 // between 0 and maxAngle.
                                 double ang = opennessBase * maxAngle;
@@ -657,7 +657,7 @@ namespace Elytra
 
                                 // Calculate rotation axis line for output
                                 // The louver rotates around this axis - shows hinge location
-                                Vector3d rotAxisDir = (rotationAxis == 0) ? normal : dv;
+                                Vector3d rotAxisDir = (rotationAxis == 0) ? vDir : uDir;
                                 double rotHalfExtent = (rotationAxis == 0) ? extentY : extentX;
                                 Point3d rotAxisStart = pivotPt - rotAxisDir * rotHalfExtent;
                                 Point3d rotAxisEnd = pivotPt + rotAxisDir * rotHalfExtent;
@@ -683,13 +683,13 @@ namespace Elytra
                                 // Extract edges for visualization
                                 allEdgeOutlines.AddRange(ElytraUtils.GetAllEdges(new List<Brep> { louverGeo }));
 
-                                // Always add the Brep to aBrepList (used for area/edge calculations)
-                                aBrepList.Add(louverGeo);
-                                gloList.Add(angDeg);
+                                // Always add the Brep to brepList (used for area/edge calculations)
+                                brepList.Add(louverGeo);
+                                angleList.Add(angDeg);
 
                                 if (groupByPanel)
                                 {
-                                    GH_Path tg = new GH_Path(validIdx);
+                                    GH_Path tg = new GH_Path(cellIdx);
                                     treeAxList.Add(rotAxis, tg);
                                     treeConnPtList.Add(rotAxisStart, tg);
                                     treeConnPtList.Add(rotAxisEnd, tg);
@@ -698,7 +698,7 @@ namespace Elytra
                                     {
                                         treeAllEdgeOutlines.Add(edgeCrv, tg);
                                     }
-                                    treeGloList.Add(angDeg, tg);
+                                    treeAngleList.Add(angDeg, tg);
 
                                     // Display geometry per element: meshes in mesh mode, otherwise the brep
                                     if (outputMesh)
@@ -722,36 +722,36 @@ namespace Elytra
 
                                 // Advanced only after a successful louver, on top of the skip
                                 // paths above, so it counts every visited cell.
-                                validIdx++;
+                                cellIdx++;
                         }
                     }
                 }
 
-                // Build aDispList from aBrepList (flat display geometry).
+                // Build dispList from brepList (flat display geometry).
                 if (outputMesh)
                 {
                     // Meshing happens once after the loop, from the already rotated breps.
-                    List<Mesh> meshes = ElytraUtils.BrepsToMeshes(aBrepList, null);
+                    List<Mesh> meshes = ElytraUtils.BrepsToMeshes(brepList, null);
                     foreach (Mesh m in meshes)
                     {
-                        aDispList.Add(m);
+                        dispList.Add(m);
                     }
                 }
                 else
                 {
-                    foreach (Brep b in aBrepList)
+                    foreach (Brep b in brepList)
                     {
-                        aDispList.Add(b);
+                        dispList.Add(b);
                     }
                 }
 
                 // ========== CALCULATE OUTPUTS ==========
 
-                double area = ElytraUtils.CalculateTotalArea(aBrepList);
-                double edgeLength = ElytraUtils.CalculateTotalEdgeLength(aBrepList);
+                double area = ElytraUtils.CalculateTotalArea(brepList);
+                double edgeLength = ElytraUtils.CalculateTotalEdgeLength(brepList);
 
                 // Coverage ratio: mean closed fraction over all generated louvers.
-                double coverageRatio = degenAreaCount > 0 ? degenAreaSum / degenAreaCount : 0;
+                double coverageRatio = closedFractionCount > 0 ? closedFractionSum / closedFractionCount : 0;
 
                 // Open area: total area × mean open fraction
                 double openArea = area * (1.0 - coverageRatio);
@@ -762,10 +762,10 @@ namespace Elytra
                 {
                     DA.SetDataTree(0, treeDispList);
                     DA.SetDataTree(1, treeAxList);
-                    DA.SetDataTree(2, treeGloList);
+                    DA.SetDataTree(2, treeAngleList);
                     DA.SetDataTree(3, treePivotPtList);
-                    DA.SetDataTree(4, treePnList);
-                    DA.SetDataTree(5, treeNmList);
+                    DA.SetDataTree(4, treeFrameList);
+                    DA.SetDataTree(5, treeNormalList);
                     DA.SetDataTree(6, treeAllEdgeOutlines);
                     DA.SetDataTree(7, treeUvList);
                     DA.SetDataTree(8, treeConnPtList);
@@ -774,20 +774,20 @@ namespace Elytra
                 }
                 else
                 {
-                    DA.SetDataList(0, aDispList);
+                    DA.SetDataList(0, dispList);
                     DA.SetDataList(1, axList);
-                    DA.SetDataList(2, gloList);
+                    DA.SetDataList(2, angleList);
                     DA.SetDataList(3, pivotPtList);
-                    DA.SetDataList(4, pnList);
-                    DA.SetDataList(5, nmList);
+                    DA.SetDataList(4, frameList);
+                    DA.SetDataList(5, normalList);
                     DA.SetDataList(6, allEdgeOutlines);
                     DA.SetDataList(7, uvList);
                     DA.SetDataList(8, connPtList);
                     DA.SetDataList(9, rowIdxList);
                     DA.SetDataList(10, colIdxList);
                 }
-                // Count comes from aBrepList, so skipped cells are excluded.
-                DA.SetData(11, aBrepList.Count);
+                // Count comes from brepList, so skipped cells are excluded.
+                DA.SetData(11, brepList.Count);
                 DA.SetData(12, area);
                 DA.SetData(13, edgeLength);
                 DA.SetData(14, coverageRatio);
