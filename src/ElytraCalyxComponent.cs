@@ -215,7 +215,7 @@ namespace Elytra
 
                     var srfBrep = srf.ToBrep();
                     BrepFace bFace = srfBrep != null && srfBrep.Faces.Count > 0 ? srfBrep.Faces[0] : null;
-                    Interval u0 = srf.Domain(0), v0 = srf.Domain(1);
+                    Interval domU = srf.Domain(0), domV = srf.Domain(1);
 
                     // Approximate surface extents (used for both grid count and parameter mapping).
                     double mapW = 0.0, mapH = 0.0;
@@ -224,14 +224,14 @@ namespace Elytra
                     // true length would give.
                     for (int k = 0; k <= 10; k++)
                     {
-                        double t = v0.ParameterAt(k / 10.0);
-                        double len = srf.PointAt(u0.T0, t).DistanceTo(srf.PointAt(u0.T1, t));
+                        double t = domV.ParameterAt(k / 10.0);
+                        double len = srf.PointAt(domU.T0, t).DistanceTo(srf.PointAt(domU.T1, t));
                         if (len > mapW) mapW = len;
                     }
                     for (int k = 0; k <= 10; k++)
                     {
-                        double t = u0.ParameterAt(k / 10.0);
-                        double len = srf.PointAt(t, v0.T0).DistanceTo(srf.PointAt(t, v0.T1));
+                        double t = domU.ParameterAt(k / 10.0);
+                        double len = srf.PointAt(t, domV.T0).DistanceTo(srf.PointAt(t, domV.T1));
                         if (len > mapH) mapH = len;
                     }
                     // A collapsed direction falls back to 1.0 so the normalization below never
@@ -262,8 +262,8 @@ namespace Elytra
                             // Grid points beyond the measured extents are dropped rather than
                             // clamped, so edge triangles that would need them are never built.
                             if (nx < 0.0 || nx > 1.0 || ny < 0.0 || ny > 1.0) continue;
-                            double su = u0.ParameterAt(nx);
-                            double sv = v0.ParameterAt(ny);
+                            double su = domU.ParameterAt(nx);
+                            double sv = domV.ParameterAt(ny);
                             // On trimmed surfaces, points outside the trim are dropped, so only
                             // triangles fully inside the trim become modules.
                             if (bFace != null && bFace.IsPointOnFace(su, sv) == PointFaceRelation.Exterior) continue;

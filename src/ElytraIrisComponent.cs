@@ -238,8 +238,8 @@ namespace Elytra
                 double tolerance = ElytraUtils.GetTolerance();
 
                 int globalModuleIndex = 0;
-                double totalOpennessSum = 0.0;
-                int moduleCount = 0;
+                double closednessSum = 0.0;
+                int builtPetalCount = 0;
 
                 foreach (Surface surface in surfaces)
                 {
@@ -508,11 +508,11 @@ namespace Elytra
                                     // Coverage is summed per petal, after easing, as 1 − openness.
                                     // A fully open petal adds 0 and a closed one adds 1, so the
                                     // final ratio is the mean closedness over all built petals.
-                                    totalOpennessSum += (1.0 - openness);
+                                    closednessSum += (1.0 - openness);
                                     // This counts petals rather than modules, because it runs once
                                     // per built petal. The coverage ratio is therefore a per-petal
                                     // average.
-                                    moduleCount++;
+                                    builtPetalCount++;
 
                                     double currentAngle = openness * maxFoldAngle;
                                     double currentAngleDeg = RhinoMath.ToDegrees(currentAngle);
@@ -642,7 +642,7 @@ namespace Elytra
 
                 double totalArea = ElytraUtils.CalculateTotalArea(panels);
                 double totalEdgeLength = ElytraUtils.CalculateTotalEdgeLength(panels);
-                double coverageRatio = moduleCount > 0 ? totalOpennessSum / moduleCount : 0.0;
+                double coverageRatio = builtPetalCount > 0 ? closednessSum / builtPetalCount : 0.0;
 
                 if (groupByPanel)
                 {
@@ -713,7 +713,7 @@ namespace Elytra
             if (a < 0) a += 2 * Math.PI;
 
             double sixth = Math.PI / 3.0;           // 60 degrees (sector angle)
-            double apothem = Math.PI / 6.0;          // 30 degrees (edge midpoint)
+            double halfSector = Math.PI / 6.0;      // 30 degrees (edge midpoint)
             // relAngle is the angular distance from the middle of the current 60° sector, so it
             // runs from 0 at a sector midpoint to 30° at the sector edges.
             double relAngle = Math.Abs((a % sixth) - sixth * 0.5);
@@ -726,7 +726,7 @@ namespace Elytra
             // At a sector midpoint this gives circumR·cos30° ≈ 0.866·circumR. At a sector edge it
             // gives exactly circumR. With circumR = 1 and angle = 0 (relAngle = 30°), the result
             // is 0.866 / 0.866 = 1.
-            return circumR * Math.Cos(apothem) / cosHalf;
+            return circumR * Math.Cos(halfSector) / cosHalf;
         }
     }
 }

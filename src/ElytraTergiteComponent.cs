@@ -245,14 +245,14 @@ namespace Elytra
                             // The gap is taken out of the full cell size, and each dimension is
                             // held at 0.01 or more. Example: panelW 0.5 with hSpacing 0.05 gives
                             // halfW 0.225.
-                            double hw = panelW - hSpacing;
-                            double hh = panelH - vSpacing;
+                            double plateW = panelW - hSpacing;
+                            double plateH = panelH - vSpacing;
                             // This check runs once per panel, but the repeated warning text is
                             // shown only once.
                             if (hSpacing >= panelW || vSpacing >= panelH)
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Spacing exceeds panel size; geometry may be degenerate");
-                            double halfW = Math.Max(0.01, hw) * 0.5;
-                            double halfH = Math.Max(0.01, hh) * 0.5;
+                            double halfW = Math.Max(0.01, plateW) * 0.5;
+                            double halfH = Math.Max(0.01, plateH) * 0.5;
 
                             // Corners are in counter-clockwise order: p0 is (−U,−V), p1 is
                             // (+U,−V), p2 is (+U,+V), p3 is (−U,+V). The hinge cases below depend
@@ -281,8 +281,8 @@ namespace Elytra
                             if (hasRad)
                             {
                                 // The spatial lookup radius is three times the larger panel side.
-                                double diag = Math.Max(panelW, panelH) * 3.0;
-                                double rad = ElytraUtils.GetRadSpatial(center, panelIndex, radList, radPts, useSpatial, radTree, diag);
+                                double searchRadius = Math.Max(panelW, panelH) * 3.0;
+                                double rad = ElytraUtils.GetRadSpatial(center, panelIndex, radList, radPts, useSpatial, radTree, searchRadius);
                                 remap = ElytraUtils.SolarRemap(rad, radLo, radHi, openLow, openHigh);
                             }
                             // Inversion flips the radiation response alone, before the openness
