@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace Elytra
 {
     /// <summary>
-    /// Elytra 2.1 — radially hinged kite module screen.
+    /// Elytra Alae — radially hinged kite module screen.
     /// Hexagonal modules with 3 kite panels folding upward around a central mast via hinge rotation.
     /// Each kite is 2 triangles; the center edge acts as a hinge axis.
     /// Panels are rigid — they tilt via hinge rotation, not vertex warping. No fans, no radial ribs.
